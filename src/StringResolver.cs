@@ -1,0 +1,795 @@
+using System;
+using System.IO;
+using System.Diagnostics;
+using System.Text;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading;
+
+internal static partial class StringResolver
+{
+    private static StringFlags flags;
+    private static short sharedKeyLength;
+    private static BinaryStreamReader reader;
+    private static int state;
+    private static byte[] publicKeyToken;
+    private static byte[] sharedKey;
+    private static int keySeed;
+    private static int entropy;
+    private static StringCache cache;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    static StringResolver()
+    {
+        // Every constant below is derived from key and offset, so changing either one alters all
+        // of the derived values together.
+        int key = -1020083876;
+        int offset = 712216713 + key;
+        // The cache capacity is computed from these constants. StringCache rounds the request up
+        // to a power of two, with a minimum of 16.
+        StringResolver.cache = new StringCache((-781487711 ^ key) + offset);
+        int skipFrames = 2;
+        // Skipping two frames and then reading frame 0 inspects the caller of this type
+        // initializer. If that frame does not exist, it falls back to frame 1 of a full trace.
+        StackTrace stackTrace = new StackTrace(skipFrames, false);
+        skipFrames -= 2;
+        StackFrame stackFrame = stackTrace.GetFrame(skipFrames);
+        int frameIndex = skipFrames;
+        if (stackFrame == null)
+        {
+            stackTrace = new StackTrace();
+            frameIndex = 1;
+            stackFrame = stackTrace.GetFrame(frameIndex);
+        }
+        int checksum = -~-~~-~-(-~~(key + -69528339 - offset)) ^ ~-(-~~-(-~-~~((key ^ 1018007915) + offset)));
+        MethodBase methodBase = stackFrame != null ? stackFrame.GetMethod() : null;
+        if (stackFrame != null)
+        {
+            checksum ^= ~-~-(-~~-~(-1005162636 - key ^ offset));
+        }
+        Type declaringType = methodBase != null ? methodBase.DeclaringType : null;
+        // Each caller category XORs a different value into checksum and sets its own flag. The
+        // result is added to entropy, which later seeds key derivation, so the caller category can
+        // affect every decoded string.
+        if (declaringType == typeof(RuntimeMethodHandle))
+        {
+            checksum ^= (-781488098 ^ key) + offset + skipFrames;
+            StringResolver.flags = StringFlags.Reflected | StringResolver.flags;
+        }
+        else if (declaringType == null)
+        {
+            // A frame with no declaring type is classified by the public key token of the next
+            // frame's assembly.
+            if (StringResolver.IsTrustedCaller(stackTrace, frameIndex))
+            {
+                checksum ^= ~-(-~-~~-~-~(key + 1327968931 ^ offset)) - skipFrames;
+                StringResolver.flags = StringFlags.Verified | StringResolver.flags;
+            }
+            else
+            {
+                StringResolver.flags = StringFlags.Unverified | StringResolver.flags;
+                checksum ^= ~-~-(-~~-~(-1327988088 - key - offset));
+            }
+        }
+        else
+        {
+            StringResolver.flags |= StringFlags.Verified;
+            checksum ^= -~~-(-~-~~(key + 1327927004 + offset)) - skipFrames;
+        }
+        // entropy is added to here rather than overwritten, and Decrypt resets it to zero after
+        // reading it once.
+        StringResolver.entropy = checksum + StringResolver.entropy;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal static string ResolveString(int d)
+    {
+        // The lookup and the decryption both run under one lock. Decrypt mutates the shared
+        // reader, stream position, state and cache, so concurrent calls would interleave seeks and
+        // reads.
+        StringCache obj = StringResolver.cache;
+        Monitor.Enter(obj);
+        try
+        {
+            string text = StringResolver.cache.Find(d);
+            if (text != null)
+            {
+                return text;
+            }
+            // Passing true allows the decoded result to be interned and cached unless its entry
+            // header says not to.
+            return StringResolver.Decrypt(d, true);
+        }
+        finally
+        {
+            Monitor.Exit(obj);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static string Decrypt(int d, bool e)
+    {
+        int key = -1518713808;
+        int offset = -554348432 + key;
+        string result = null;
+        // The loop repeats only when an entry redirects to another id that is not yet in the
+        // cache. Every other path returns.
+        while (true)
+        {
+            int seed;
+            // The reader is created lazily on the first call. It is recreated after the cache
+            // reaches its closing count, which releases the stream and the keys.
+            if (StringResolver.reader == null)
+            {
+                Assembly executingAssembly = Assembly.GetExecutingAssembly();
+                StringResolver.state |= 704801618 - key - offset;
+                Assembly assembly = executingAssembly;
+                // The manifest resource name is assembled from two UTF-16 chars per int, for nine
+                // chars in total.
+                StringBuilder stringBuilder = new StringBuilder();
+                int value = -166246604 + key + offset;
+                stringBuilder.Append((char)value).Append((char)(value >> 16));
+                value = 18673815 ^ key ^ offset;
+                stringBuilder.Append((char)value).Append((char)(value >> 16));
+                value = -17469322 + key - offset;
+                stringBuilder.Append((char)value).Append((char)(value >> 16));
+                value = (1055117141 ^ key) + offset;
+                stringBuilder.Append((char)value).Append((char)(value >> 16));
+                value = 703199446 - key ^ offset;
+                stringBuilder.Append((char)value);
+                Stream manifestResourceStream = assembly.GetManifestResourceStream(stringBuilder.ToString());
+                int skipFrames = 2;
+                StackTrace stackTrace = new StackTrace(skipFrames, false);
+                StringResolver.state ^= -703184778 + key + offset | skipFrames;
+                skipFrames -= 2;
+                StackFrame frame = stackTrace.GetFrame(skipFrames);
+                int frameIndex = skipFrames;
+                if (frame == null)
+                {
+                    stackTrace = new StackTrace();
+                    frameIndex = 1;
+                    frame = stackTrace.GetFrame(frameIndex);
+                }
+                MethodBase method = ((frame != null) ? frame.GetMethod() : null);
+                StringResolver.state ^= skipFrames + (703191120 - key ^ offset);
+                Type type = ((method != null) ? method.DeclaringType : null);
+                if (frame == null)
+                {
+                    StringResolver.state ^= key + -702971933 + offset;
+                }
+                bool untrusted = type == typeof(RuntimeMethodHandle);
+                StringResolver.state ^= 703191408 - key - offset;
+                if (!untrusted)
+                {
+                    untrusted = type == null;
+                    if (untrusted)
+                    {
+                        if (StringResolver.IsTrustedCaller(stackTrace, frameIndex))
+                        {
+                            untrusted = false;
+                        }
+                        else
+                        {
+                            StringResolver.state ^= 555124739 ^ key ^ offset;
+                        }
+                    }
+                }
+                // This compares the caller verdict against whether a stack trace exists, which is
+                // always true here, so it toggles bit 32 of state based on the verdict alone.
+                if (untrusted == (stackTrace != null))
+                {
+                    StringResolver.state ^= 32;
+                }
+                StringResolver.state ^= 703197750 - key - offset | skipFrames + 1;
+                StringResolver.reader = new BinaryStreamReader(manifestResourceStream);
+                // The first Int16 chooses the key mode. Zero means a shared key length follows,
+                // and that length may be -1, meaning each entry stores its own length. A non-zero
+                // value is the length of one shared key read immediately.
+                short headerLength = (short)(StringResolver.reader.ReadInt16() ^ (short)(-~~-~-~-(-~~(key + -703208904 + offset))));
+                if (headerLength == 0)
+                {
+                    StringResolver.sharedKeyLength = (short)(StringResolver.reader.ReadInt16() ^ (short)(-~-~-~~-~(703171842 - key - offset)));
+                }
+                else
+                {
+                    StringResolver.sharedKey = StringResolver.reader.ReadBytes((int)headerLength);
+                }
+                assembly = executingAssembly;
+                AssemblyName assemblyName = StringResolver.GetAssemblyName(assembly);
+                StringResolver.publicKeyToken = StringResolver.GetPublicKeyToken(assemblyName);
+                // seed combines the caller entropy, the low 32 bits of the tick source, and a hash
+                // over an enumerator seeded from these values. keySeed then keeps it for all later
+                // calls.
+                seed = StringResolver.entropy;
+                seed ^= key + 1359421643 ^ offset;
+                // entropy is consumed once, so later re-initialisations see only the constant
+                // contribution.
+                StringResolver.entropy = 0;
+                long ticks = TickSource.GetTicks();
+                seed ^= (int)((uint)ticks);
+                seed ^= (key ^ 1552210659) + offset;
+                int mixed = seed;
+                int accumulator = 0;
+                int hash = mixed;
+                int initial = hash;
+                ValueEnumerator<int> enumerator = ((EnumeratorSource<int>)new EnumeratorFactory(554348430 - key | offset) { Seed = initial }).GetEnumerator();
+                try
+                {
+                    while (((Enumerator)enumerator).MoveNext())
+                    {
+                        int current = enumerator.GetCurrent();
+                        hash ^= accumulator + current;
+                        accumulator += hash >> 3;
+                    }
+                }
+                finally
+                {
+                    if (enumerator != null)
+                    {
+                        enumerator.Dispose();
+                    }
+                }
+                // product depends on the final hash. Integer overflow wraps silently in an
+                // unchecked context.
+                int product = (-554353699 + key ^ offset) * hash % (730932925 - key - offset);
+                int adjustment = (key ^ 1564780719) + offset ^ product;
+                seed ^= ~-(-~~-~-~-~(-752123224 - key ^ offset));
+                seed += adjustment;
+                StringResolver.state = StringResolver.state & -285913118 + key - offset ^ (key ^ -555040300) + offset;
+                StringResolver.keySeed = seed;
+                // If no flag bit selected by this mask was set in the type initializer, state is
+                // forced to a fixed value, which changes the branches taken further down.
+                if (((int)StringResolver.flags & -~-~~-(-~~(key + -703191263 | offset))) == 0)
+                {
+                    StringResolver.state = (key ^ -555003094) + offset;
+                }
+            }
+            else
+            {
+                seed = StringResolver.keySeed;
+            }
+            // When state holds this exact value, a fixed three-char string is returned instead of
+            // any table entry.
+            if (StringResolver.state == 703235210 - key - offset)
+            {
+                char[] array2 = new char[3];
+                array2[0] = (char)(key + -703191160 + offset);
+                array2[1] = '0';
+                array2[2] = (char)((key ^ 555077832) - offset);
+                result = new string(array2);
+                return result;
+            }
+            // The entry offset is the id XORed with seed and constants, so the stored ids only
+            // resolve correctly when seed matches the seed the table was built for.
+            int position = d ^ (895942071 - key ^ offset) ^ seed;
+            position ^= 1358725090 + key - offset;
+            StringResolver.reader.GetStream().Position = (long)position;
+            byte[] entryKey;
+            if (StringResolver.sharedKey != null)
+            {
+                entryKey = StringResolver.sharedKey;
+            }
+            else
+            {
+                short entryKeyLength;
+                if (StringResolver.sharedKeyLength == -1)
+                {
+                    // In per-entry mode the key length is masked with the position, so the same
+                    // bytes read at another offset give a different length.
+                    entryKeyLength = (short)(StringResolver.reader.ReadInt16() ^ (554323103 - key ^ offset) ^ position);
+                }
+                else
+                {
+                    entryKeyLength = StringResolver.sharedKeyLength;
+                }
+                if (entryKeyLength == 0)
+                {
+                    entryKey = null;
+                }
+                else
+                {
+                    entryKey = StringResolver.reader.ReadBytes((int)entryKeyLength);
+                    for (int i = 0; i != entryKey.Length; i++)
+                    {
+                        // Each key byte is XORed with byte (i mod 4) of keySeed, taken
+                        // little-endian.
+                        entryKey[i] ^= (byte)(StringResolver.keySeed >> ((3 & i) << 3));
+                    }
+                }
+            }
+            int header = StringResolver.reader.ReadInt32() ^ position ^ -~~-(-~-~~((-354893968 ^ key) + offset)) ^ seed;
+            // This header value marks an alias. The next four bytes, in byte order 2,0,3,1 from
+            // low to high, XORed with a negated seed-derived value, give another id, which is
+            // returned from the cache or resolved on the next loop pass.
+            if (header == (554348430 - key | offset))
+            {
+                byte[] array4 = StringResolver.reader.ReadBytes(4);
+                d = key + 168337489 ^ offset ^ seed;
+                d = (array4[2] | array4[3] << 16 | array4[0] << 8 | array4[1] << 24) ^ -d;
+                result = StringResolver.cache.Find(d);
+                if (result != null)
+                {
+                    return result;
+                }
+                continue;
+            }
+            // The high bits of header are flags: single-byte text, compressed payload, and do not
+            // cache. The remaining masked bits are the payload length.
+            bool isAscii = (header & -1593135216 - key + offset) != 0;
+            bool isCompressed = (header & (key + 519393392 ^ offset)) != 0;
+            bool skipCache = (header & 1240062160 - key - offset) != 0;
+            header &= key + -434755793 + offset;
+            byte[] keyBytes = entryKey;
+            byte[] data = StringResolver.reader.ReadBytes(header);
+            // keyBytes must hold at least three bytes. A null key, which a zero key length
+            // produces, or a shorter key makes this throw.
+            byte keyByte = keyBytes[1];
+            int dataLength = data.Length;
+            byte previous = (byte)(11 + dataLength ^ keyByte + 7);
+            uint generator = (keyBytes[0] | (uint)keyBytes[2] << 8) + ((uint)previous << 3);
+            ushort pad = 0;
+            // A linear congruential generator advances on every even index. Its upper 16 bits
+            // supply the masks for two bytes, low byte first. Each plain byte also depends on the
+            // previous ciphertext byte, so the bytes must be decoded in order.
+            for (int i = 0; i < dataLength; i = 1 + i)
+            {
+                if ((i & 1) == 0)
+                {
+                    generator = generator * (uint)(703405261 - key - offset) + (uint)(557010515 ^ key ^ offset);
+                    pad = (ushort)(generator >> 16);
+                }
+                byte mask = (byte)pad;
+                pad >>= 8;
+                byte encrypted = data[i];
+                data[i] = (byte)(keyByte ^ encrypted ^ previous + 3 ^ mask);
+                previous = encrypted;
+            }
+            byte[] decoded = data;
+            // This second layer XORs each byte with the public key token byte (i mod 8) rotated
+            // left by 3. It applies only when the token presence and the state test disagree.
+            if (StringResolver.publicKeyToken != null != !(StringResolver.state == -552740618 + key - offset))
+            {
+                // This loop runs to header, not to data.Length. If ReadBytes returned fewer bytes
+                // at end of stream, it indexes past the array.
+                for (int i = 0; i < header; i++)
+                {
+                    byte tokenByte = StringResolver.publicKeyToken[7 & i];
+                    tokenByte = (byte)(tokenByte << 3 | tokenByte >> 5);
+                    decoded[i] = (byte)(decoded[i] ^ tokenByte);
+                }
+            }
+            int marker = StringResolver.state - 12;
+            int textLength;
+            byte[] text;
+            if (!isCompressed)
+            {
+                textLength = header;
+                text = decoded;
+            }
+            else
+            {
+                // A compressed payload starts with its decoded length in byte order 2,0,3,1, from
+                // high to low. Decompression starts at offset 4.
+                textLength = decoded[2] | decoded[0] << 16 | decoded[3] << 8 | decoded[1] << 24;
+                text = new byte[textLength];
+                StringResolver.Decompress(decoded, 4, text);
+            }
+            // The single-byte path widens each byte to one char. Every other case decodes as
+            // UTF-16LE.
+            if (isAscii && marker == (554522858 ^ key ^ offset))
+            {
+                char[] chars = new char[textLength];
+                for (int i = 0; i < textLength; i++)
+                {
+                    chars[i] = (char)text[i];
+                }
+                result = new string(chars);
+            }
+            else
+            {
+                result = Encoding.Unicode.GetString(text, 0, text.Length);
+            }
+            // Shift binds looser than addition here, so the whole sum is shifted left by 5.
+            marker += 554348559 - key + offset + (marker & 3) << 5;
+            // If marker misses the expected value, the decoded text is discarded and a number
+            // formatted with a one-char format string is returned instead.
+            if (marker != (key + -553859062 ^ offset))
+            {
+                int number = header + d ^ 704127816 - key - offset ^ marker & (-555076515 ^ key) + offset;
+                StringBuilder format = new StringBuilder();
+                int formatChar = 703191336 - key ^ offset;
+                format.Append((char)(byte)formatChar);
+                result = number.ToString(format.ToString());
+            }
+            // The non-short-circuit & evaluates both operands. Only results from ResolveString's
+            // path (e true) are interned and cached.
+            if (!skipCache & e)
+            {
+                result = string.Intern(result);
+                StringResolver.cache.Insert(d, result);
+                // When the cache reaches this count, the stream and the key material are released.
+                // A later miss then reopens the resource and derives a new seed from fresh ticks.
+                if (StringResolver.cache.GetCount() == (key ^ 555078578) - offset)
+                {
+                    StringResolver.reader.Close();
+                    StringResolver.reader = null;
+                    StringResolver.sharedKey = null;
+                    StringResolver.publicKeyToken = null;
+                }
+            }
+            return result;
+        }
+    }
+
+    /// <summary>
+    /// GetName can throw under restricted permissions. Parsing FullName gives the same identity
+    /// without that call.
+    /// </summary>
+    private static AssemblyName GetAssemblyName(Assembly d)
+    {
+        AssemblyName result;
+        try
+        {
+            result = d.GetName();
+        }
+        catch
+        {
+            result = new AssemblyName(d.FullName);
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// An empty token is normalised to null so callers only need a null check.
+    /// </summary>
+    private static byte[] GetPublicKeyToken(AssemblyName d)
+    {
+        byte[] array = d.GetPublicKeyToken();
+        if (array != null)
+        {
+            if (array.Length == 0)
+            {
+                array = null;
+            }
+        }
+        return array;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static bool IsTrustedCaller(StackTrace d, int e)
+    {
+        // Frame e+1 is the frame above the one found empty. The check accepts only an 8-byte token
+        // with a specific first and last byte.
+        StackFrame frame = d.GetFrame(e + 1);
+        Assembly assembly = ((frame != null) ? frame.GetMethod()?.DeclaringType?.Assembly : null);
+        if (assembly != null)
+        {
+            byte[] array = StringResolver.GetPublicKeyToken(StringResolver.GetAssemblyName(assembly));
+            if (array != null)
+            {
+                if (array.Length == 8)
+                {
+                    if (array[0] == 183)
+                    {
+                        if (array[7] == 137)
+                        {
+                            return true;
+                        }
+                    }
+                }
+            }
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// This is an LZ-style decoder. Each flag byte governs the next eight items, starting from bit
+    /// 0. A set bit means a 2-byte copy: length is (high 6 bits) + 3, and distance back is the low
+    /// 10 bits across both bytes. A clear bit means one literal byte.
+    /// </summary>
+    private static void Decompress(byte[] d, int e, byte[] o)
+    {
+        int num = 0;
+        int num2 = 0;
+        int num3 = 128;
+        int num4 = o.Length;
+        while (num < num4)
+        {
+            if ((num3 = num3 << 1) == 256)
+            {
+                num3 = 1;
+                num2 = (int)d[e++];
+            }
+            if (((num2 & num3) != 0))
+            {
+                int num5 = (int)((uint)d[e] >> 2) + 3;
+                int num6 = (int)(((uint)d[e] << 8) | (uint)d[e + 1]) & 1023;
+                e += 2;
+                // A distance that reaches before the start of the output stops decoding and leaves
+                // the rest zeroed.
+                int num7 = num - num6;
+                if (num7 < 0)
+                {
+                    return;
+                }
+                // The copy goes byte by byte, so overlapping runs, where the distance is smaller
+                // than the length, repeat recent output.
+                while ((num5 = num5 - 1) >= 0 && num < num4)
+                {
+                    o[num++] = o[num7++];
+                }
+            }
+            else
+            {
+                o[num++] = d[e++];
+            }
+        }
+    }
+
+    internal sealed class StringCache
+    {
+        public StringCache()
+        {
+            this.entries = new StringCache.CacheEntry[16];
+        }
+
+        /// <summary>
+        /// d is doubled and rounded up to a power of two, so the table starts no more than half
+        /// full. If the doubling loop overflows, it falls back to 16.
+        /// </summary>
+        public StringCache(int d)
+        {
+            int num = 16;
+            d <<= 1;
+            while (num < d && num > 0)
+            {
+                num <<= 1;
+            }
+            if (num < 0)
+            {
+                num = 16;
+            }
+            this.entries = new StringCache.CacheEntry[num];
+        }
+
+        public int GetCount()
+        {
+            return this.count;
+        }
+
+        /// <summary>
+        /// Doubling keeps the power-of-two size that the masking relies on. When doubling would
+        /// overflow, the table stays as it is and keeps filling.
+        /// </summary>
+        private void Grow()
+        {
+            StringCache.CacheEntry[] array = this.entries;
+            int num = array.Length;
+            int num2 = num << 1;
+            if (num2 <= 0)
+            {
+                return;
+            }
+            StringCache.CacheEntry[] array2 = new StringCache.CacheEntry[num2];
+            int num3 = 0;
+            for (int i = 0; i < num; i++)
+            {
+                string text = array[i].Value;
+                if (text != null)
+                {
+                    int num4 = array[i].Key;
+                    // Slots are rehashed by the low bits of the key with linear probing, so an
+                    // entry may move.
+                    int num5 = num4 & num2 - 1;
+                    for (;;)
+                    {
+                        if (array2[num5].Value == null)
+                        {
+                            array2[num5].Value = text;
+                            array2[num5].Key = num4;
+                            num3++;
+                            break;
+                        }
+                        num5++;
+                        if (num5 >= num2)
+                        {
+                            num5 = 0;
+                        }
+                    }
+                }
+            }
+            this.entries = array2;
+            this.count = num3;
+        }
+
+        public string Find(int d)
+        {
+            StringCache.CacheEntry[] array = this.entries;
+            int num = array.Length;
+            // Probing stops at a matching key or an empty slot. An empty slot's Key is 0, so id 0
+            // matches any empty slot and yields null, the same as a miss.
+            int num2 = d & num - 1;
+            string result = null;
+            for (;;)
+            {
+                int num3 = array[num2].Key;
+                if (num3 == d)
+                {
+                    result = array[num2].Value;
+                    break;
+                }
+                if (array[num2].Value == null)
+                {
+                    break;
+                }
+                num2++;
+                if (num2 >= num)
+                {
+                    num2 = 0;
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// A matching key has its value replaced without changing count. Growth happens once more
+        /// than half the slots are used, so Find always reaches an empty slot.
+        /// </summary>
+        public void Insert(int d, string e)
+        {
+            StringCache.CacheEntry[] array = this.entries;
+            int num = array.Length;
+            int num2 = num >> 1;
+            int num3 = d & num - 1;
+            for (;;)
+            {
+                int num4 = array[num3].Key;
+                bool flag = array[num3].Value == null;
+                if (num4 == d || flag)
+                {
+                    array[num3].Value = e;
+                    if (flag)
+                    {
+                        array[num3].Key = d;
+                        this.count++;
+                        if (this.count > num2)
+                        {
+                            this.Grow();
+                        }
+                    }
+                    return;
+                }
+                num3++;
+                if (num3 >= num)
+                {
+                    num3 = 0;
+                }
+            }
+        }
+
+        private StringCache.CacheEntry[] entries;
+
+        private int count;
+
+        internal struct CacheEntry
+        {
+            public int Key;
+
+            public string Value;
+        }
+    }
+
+    private sealed class BinaryStreamReader
+    {
+        public BinaryStreamReader(Stream d)
+        {
+            this.stream = d;
+            this.buffer = new byte[4];
+        }
+
+        public Stream GetStream()
+        {
+            return this.stream;
+        }
+
+        public short ReadInt16()
+        {
+            this.FillBuffer(2);
+            // Little-endian order.
+            return (short)((int)this.buffer[0] | (int)this.buffer[1] << 8);
+        }
+
+        public int ReadInt32()
+        {
+            this.FillBuffer(4);
+            return (int)this.buffer[0] | (int)this.buffer[1] << 8 | (int)this.buffer[2] << 16 | (int)this.buffer[3] << 24;
+        }
+
+        private void ThrowEndOfStream()
+        {
+            throw new EndOfStreamException();
+        }
+
+        /// <summary>
+        /// Loops until exactly d bytes are read. A short stream raises EndOfStreamException instead
+        /// of returning partial data.
+        /// </summary>
+        private void FillBuffer(int d)
+        {
+            int num = 0;
+            if (d == 1)
+            {
+                int num2 = this.stream.ReadByte();
+                if (num2 == -1)
+                {
+                    this.ThrowEndOfStream();
+                }
+                this.buffer[0] = (byte)num2;
+                return;
+            }
+            int num3;
+            do
+            {
+                num3 = this.stream.Read(this.buffer, num, d - num);
+                if (num3 == 0)
+                {
+                    this.ThrowEndOfStream();
+                }
+                num += num3;
+            }
+            while (num < d);
+        }
+
+        /// <summary>
+        /// Close can be called more than once. The second call finds null and does nothing.
+        /// </summary>
+        public void Close()
+        {
+            Stream stream = this.stream;
+            this.stream = null;
+            if (stream != null)
+            {
+                stream.Close();
+            }
+            this.buffer = null;
+        }
+
+        /// <summary>
+        /// Unlike FillBuffer, this returns fewer bytes at end of stream instead of throwing.
+        /// Callers that need an exact length must check it.
+        /// </summary>
+        public byte[] ReadBytes(int d)
+        {
+            if (d < 0)
+            {
+                throw new ArgumentOutOfRangeException();
+            }
+            byte[] array = new byte[d];
+            int num = 0;
+            do
+            {
+                // d shrinks by what was read, so the count always equals the bytes still missing
+                // from the array.
+                int num2 = this.stream.Read(array, num, d);
+                if (num2 == 0)
+                {
+                    break;
+                }
+                num += num2;
+                d -= num2;
+            }
+            while (d > 0);
+            if (num != array.Length)
+            {
+                byte[] array2 = new byte[num];
+                Buffer.BlockCopy(array, 0, array2, 0, num);
+                array = array2;
+            }
+            return array;
+        }
+
+        private Stream stream;
+
+        private byte[] buffer;
+    }
+}
