@@ -1,0 +1,70 @@
+using System;
+using System.Threading;
+
+internal interface Enumerator
+{
+    bool MoveNext();
+}
+
+internal interface ValueEnumerator<T> : Enumerator, IDisposable
+{
+    T GetCurrent();
+}
+
+internal interface EnumeratorSource<T>
+{
+    ValueEnumerator<T> GetEnumerator();
+}
+
+/// <summary>
+/// Yields the four bytes of Seed, low byte first. It is built in state -2 and serves as its own
+/// enumerator the first time GetEnumerator is called on the thread that built it; any other call
+/// gets a fresh copy that starts from the beginning.
+/// </summary>
+internal sealed class EnumeratorFactory : EnumeratorSource<int>, ValueEnumerator<int>
+{
+    public EnumeratorFactory(int d)
+    {
+        this.state = d;
+        this.threadId = Environment.CurrentManagedThreadId;
+    }
+
+    public int Seed;
+
+    public ValueEnumerator<int> GetEnumerator()
+    {
+        if (this.state == -2 && this.threadId == Environment.CurrentManagedThreadId)
+        {
+            this.state = 0;
+            return this;
+        }
+        return new EnumeratorFactory(0) { Seed = this.Seed };
+    }
+
+    public bool MoveNext()
+    {
+        if (this.state < 0 || this.state >= 4)
+        {
+            return false;
+        }
+        this.current = (this.Seed >> (this.state << 3)) & 255;
+        this.state++;
+        return true;
+    }
+
+    public int GetCurrent()
+    {
+        return this.current;
+    }
+
+    public void Dispose()
+    {
+        this.state = -1;
+    }
+
+    private int state;
+
+    private int threadId;
+
+    private int current;
+}

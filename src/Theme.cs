@@ -1,0 +1,5 @@
+namespace torvizo_player.Themes{
+    public abstract class Theme{
+        public string Name{get;set;}
+    }
+}
