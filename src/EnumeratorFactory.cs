@@ -1,37 +1,23 @@
 using System;
-using System.Threading;
-
-internal interface Enumerator
-{
-    bool MoveNext();
-}
-
-internal interface ValueEnumerator<T> : Enumerator, IDisposable
-{
-    T GetCurrent();
-}
-
-internal interface EnumeratorSource<T>
-{
-    ValueEnumerator<T> GetEnumerator();
-}
+using System.Collections;
+using System.Collections.Generic;
 
 /// <summary>
 /// Yields the four bytes of Seed, low byte first. It is built in state -2 and serves as its own
 /// enumerator the first time GetEnumerator is called on the thread that built it; any other call
 /// gets a fresh copy that starts from the beginning.
 /// </summary>
-internal sealed class EnumeratorFactory : EnumeratorSource<int>, ValueEnumerator<int>
+internal sealed class EnumeratorFactory : IEnumerable<int>, IEnumerator<int>
 {
-    public EnumeratorFactory(int d)
+    public EnumeratorFactory(int state)
     {
-        this.state = d;
+        this.state = state;
         this.threadId = Environment.CurrentManagedThreadId;
     }
 
     public int Seed;
 
-    public ValueEnumerator<int> GetEnumerator()
+    public IEnumerator<int> GetEnumerator()
     {
         if (this.state == -2 && this.threadId == Environment.CurrentManagedThreadId)
         {
@@ -39,6 +25,11 @@ internal sealed class EnumeratorFactory : EnumeratorSource<int>, ValueEnumerator
             return this;
         }
         return new EnumeratorFactory(0) { Seed = this.Seed };
+    }
+
+    IEnumerator IEnumerable.GetEnumerator()
+    {
+        return this.GetEnumerator();
     }
 
     public bool MoveNext()
@@ -52,9 +43,19 @@ internal sealed class EnumeratorFactory : EnumeratorSource<int>, ValueEnumerator
         return true;
     }
 
-    public int GetCurrent()
+    public int Current
     {
-        return this.current;
+        get { return this.current; }
+    }
+
+    object IEnumerator.Current
+    {
+        get { return this.current; }
+    }
+
+    public void Reset()
+    {
+        throw new NotSupportedException();
     }
 
     public void Dispose()

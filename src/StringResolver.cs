@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Diagnostics;
 using System.Text;
@@ -212,12 +213,12 @@ internal static partial class StringResolver
                 int accumulator = 0;
                 int hash = mixed;
                 int initial = hash;
-                ValueEnumerator<int> enumerator = ((EnumeratorSource<int>)new EnumeratorFactory(554348430 - key | offset) { Seed = initial }).GetEnumerator();
+                IEnumerator<int> enumerator = new EnumeratorFactory(554348430 - key | offset) { Seed = initial }.GetEnumerator();
                 try
                 {
-                    while (((Enumerator)enumerator).MoveNext())
+                    while (enumerator.MoveNext())
                     {
-                        int current = enumerator.GetCurrent();
+                        int current = enumerator.Current;
                         hash ^= accumulator + current;
                         accumulator += hash >> 3;
                     }
