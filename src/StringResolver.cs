@@ -83,7 +83,7 @@ internal static partial class StringResolver
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal static string ResolveString(int d)
+    internal static string ResolveString(int id)
     {
         // The lookup and the decryption both run under one lock. Decrypt mutates the shared
         // reader, stream position, state and cache, so concurrent calls would interleave seeks and
@@ -92,14 +92,14 @@ internal static partial class StringResolver
         Monitor.Enter(obj);
         try
         {
-            string text = StringResolver.cache.Find(d);
+            string text = StringResolver.cache.Find(id);
             if (text != null)
             {
                 return text;
             }
             // Passing true allows the decoded result to be interned and cached unless its entry
             // header says not to.
-            return StringResolver.Decrypt(d, true);
+            return StringResolver.Decrypt(id, true);
         }
         finally
         {
@@ -108,7 +108,7 @@ internal static partial class StringResolver
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static string Decrypt(int d, bool e)
+    private static string Decrypt(int id, bool cacheResult)
     {
         int key = -1518713808;
         int offset = -554348432 + key;
@@ -253,16 +253,16 @@ internal static partial class StringResolver
             // any table entry.
             if (StringResolver.state == 703235210 - key - offset)
             {
-                char[] array2 = new char[3];
-                array2[0] = (char)(key + -703191160 + offset);
-                array2[1] = '0';
-                array2[2] = (char)((key ^ 555077832) - offset);
-                result = new string(array2);
+                char[] chars = new char[3];
+                chars[0] = (char)(key + -703191160 + offset);
+                chars[1] = '0';
+                chars[2] = (char)((key ^ 555077832) - offset);
+                result = new string(chars);
                 return result;
             }
             // The entry offset is the id XORed with seed and constants, so the stored ids only
             // resolve correctly when seed matches the seed the table was built for.
-            int position = d ^ (895942071 - key ^ offset) ^ seed;
+            int position = id ^ (895942071 - key ^ offset) ^ seed;
             position ^= 1358725090 + key - offset;
             StringResolver.reader.GetStream().Position = (long)position;
             byte[] entryKey;
@@ -304,10 +304,10 @@ internal static partial class StringResolver
             // returned from the cache or resolved on the next loop pass.
             if (header == (554348430 - key | offset))
             {
-                byte[] array4 = StringResolver.reader.ReadBytes(4);
-                d = key + 168337489 ^ offset ^ seed;
-                d = (array4[2] | array4[3] << 16 | array4[0] << 8 | array4[1] << 24) ^ -d;
-                result = StringResolver.cache.Find(d);
+                byte[] aliasBytes = StringResolver.reader.ReadBytes(4);
+                id = key + 168337489 ^ offset ^ seed;
+                id = (aliasBytes[2] | aliasBytes[3] << 16 | aliasBytes[0] << 8 | aliasBytes[1] << 24) ^ -id;
+                result = StringResolver.cache.Find(id);
                 if (result != null)
                 {
                     return result;
@@ -396,18 +396,18 @@ internal static partial class StringResolver
             // formatted with a one-char format string is returned instead.
             if (marker != (key + -553859062 ^ offset))
             {
-                int number = header + d ^ 704127816 - key - offset ^ marker & (-555076515 ^ key) + offset;
+                int number = header + id ^ 704127816 - key - offset ^ marker & (-555076515 ^ key) + offset;
                 StringBuilder format = new StringBuilder();
                 int formatChar = 703191336 - key ^ offset;
                 format.Append((char)(byte)formatChar);
                 result = number.ToString(format.ToString());
             }
             // The non-short-circuit & evaluates both operands. Only results from ResolveString's
-            // path (e true) are interned and cached.
-            if (!skipCache & e)
+            // path (cacheResult true) are interned and cached.
+            if (!skipCache & cacheResult)
             {
                 result = string.Intern(result);
-                StringResolver.cache.Insert(d, result);
+                StringResolver.cache.Insert(id, result);
                 // When the cache reaches this count, the stream and the key material are released.
                 // A later miss then reopens the resource and derives a new seed from fresh ticks.
                 if (StringResolver.cache.GetCount() == (key ^ 555078578) - offset)
@@ -426,16 +426,16 @@ internal static partial class StringResolver
     /// GetName can throw under restricted permissions. Parsing FullName gives the same identity
     /// without that call.
     /// </summary>
-    private static AssemblyName GetAssemblyName(Assembly d)
+    private static AssemblyName GetAssemblyName(Assembly assembly)
     {
         AssemblyName result;
         try
         {
-            result = d.GetName();
+            result = assembly.GetName();
         }
         catch
         {
-            result = new AssemblyName(d.FullName);
+            result = new AssemblyName(assembly.FullName);
         }
         return result;
     }
@@ -443,36 +443,36 @@ internal static partial class StringResolver
     /// <summary>
     /// An empty token is normalised to null so callers only need a null check.
     /// </summary>
-    private static byte[] GetPublicKeyToken(AssemblyName d)
+    private static byte[] GetPublicKeyToken(AssemblyName assemblyName)
     {
-        byte[] array = d.GetPublicKeyToken();
-        if (array != null)
+        byte[] token = assemblyName.GetPublicKeyToken();
+        if (token != null)
         {
-            if (array.Length == 0)
+            if (token.Length == 0)
             {
-                array = null;
+                token = null;
             }
         }
-        return array;
+        return token;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static bool IsTrustedCaller(StackTrace d, int e)
+    private static bool IsTrustedCaller(StackTrace stackTrace, int frameIndex)
     {
-        // Frame e+1 is the frame above the one found empty. The check accepts only an 8-byte token
-        // with a specific first and last byte.
-        StackFrame frame = d.GetFrame(e + 1);
+        // Frame frameIndex + 1 is the frame above the one found empty. The check accepts only an
+        // 8-byte token with a specific first and last byte.
+        StackFrame frame = stackTrace.GetFrame(frameIndex + 1);
         Assembly assembly = ((frame != null) ? frame.GetMethod()?.DeclaringType?.Assembly : null);
         if (assembly != null)
         {
-            byte[] array = StringResolver.GetPublicKeyToken(StringResolver.GetAssemblyName(assembly));
-            if (array != null)
+            byte[] token = StringResolver.GetPublicKeyToken(StringResolver.GetAssemblyName(assembly));
+            if (token != null)
             {
-                if (array.Length == 8)
+                if (token.Length == 8)
                 {
-                    if (array[0] == 183)
+                    if (token[0] == 183)
                     {
-                        if (array[7] == 137)
+                        if (token[7] == 137)
                         {
                             return true;
                         }
@@ -488,41 +488,41 @@ internal static partial class StringResolver
     /// 0. A set bit means a 2-byte copy: length is (high 6 bits) + 3, and distance back is the low
     /// 10 bits across both bytes. A clear bit means one literal byte.
     /// </summary>
-    private static void Decompress(byte[] d, int e, byte[] o)
+    private static void Decompress(byte[] input, int inputIndex, byte[] output)
     {
-        int num = 0;
-        int num2 = 0;
-        int num3 = 128;
-        int num4 = o.Length;
-        while (num < num4)
+        int outputIndex = 0;
+        int flagByte = 0;
+        int flagBit = 128;
+        int outputLength = output.Length;
+        while (outputIndex < outputLength)
         {
-            if ((num3 = num3 << 1) == 256)
+            if ((flagBit = flagBit << 1) == 256)
             {
-                num3 = 1;
-                num2 = (int)d[e++];
+                flagBit = 1;
+                flagByte = (int)input[inputIndex++];
             }
-            if (((num2 & num3) != 0))
+            if (((flagByte & flagBit) != 0))
             {
-                int num5 = (int)((uint)d[e] >> 2) + 3;
-                int num6 = (int)(((uint)d[e] << 8) | (uint)d[e + 1]) & 1023;
-                e += 2;
+                int length = (int)((uint)input[inputIndex] >> 2) + 3;
+                int distance = (int)(((uint)input[inputIndex] << 8) | (uint)input[inputIndex + 1]) & 1023;
+                inputIndex += 2;
                 // A distance that reaches before the start of the output stops decoding and leaves
                 // the rest zeroed.
-                int num7 = num - num6;
-                if (num7 < 0)
+                int sourceIndex = outputIndex - distance;
+                if (sourceIndex < 0)
                 {
                     return;
                 }
                 // The copy goes byte by byte, so overlapping runs, where the distance is smaller
                 // than the length, repeat recent output.
-                while ((num5 = num5 - 1) >= 0 && num < num4)
+                while ((length = length - 1) >= 0 && outputIndex < outputLength)
                 {
-                    o[num++] = o[num7++];
+                    output[outputIndex++] = output[sourceIndex++];
                 }
             }
             else
             {
-                o[num++] = d[e++];
+                output[outputIndex++] = input[inputIndex++];
             }
         }
     }
@@ -535,22 +535,22 @@ internal static partial class StringResolver
         }
 
         /// <summary>
-        /// d is doubled and rounded up to a power of two, so the table starts no more than half
-        /// full. If the doubling loop overflows, it falls back to 16.
+        /// capacity is doubled and rounded up to a power of two, so the table starts no more than
+        /// half full. If the doubling loop overflows, it falls back to 16.
         /// </summary>
-        public StringCache(int d)
+        public StringCache(int capacity)
         {
-            int num = 16;
-            d <<= 1;
-            while (num < d && num > 0)
+            int size = 16;
+            capacity <<= 1;
+            while (size < capacity && size > 0)
             {
-                num <<= 1;
+                size <<= 1;
             }
-            if (num < 0)
+            if (size < 0)
             {
-                num = 16;
+                size = 16;
             }
-            this.entries = new StringCache.CacheEntry[num];
+            this.entries = new StringCache.CacheEntry[size];
         }
 
         public int GetCount()
@@ -564,69 +564,69 @@ internal static partial class StringResolver
         /// </summary>
         private void Grow()
         {
-            StringCache.CacheEntry[] array = this.entries;
-            int num = array.Length;
-            int num2 = num << 1;
-            if (num2 <= 0)
+            StringCache.CacheEntry[] oldEntries = this.entries;
+            int oldSize = oldEntries.Length;
+            int newSize = oldSize << 1;
+            if (newSize <= 0)
             {
                 return;
             }
-            StringCache.CacheEntry[] array2 = new StringCache.CacheEntry[num2];
-            int num3 = 0;
-            for (int i = 0; i < num; i++)
+            StringCache.CacheEntry[] newEntries = new StringCache.CacheEntry[newSize];
+            int newCount = 0;
+            for (int i = 0; i < oldSize; i++)
             {
-                string text = array[i].Value;
-                if (text != null)
+                string value = oldEntries[i].Value;
+                if (value != null)
                 {
-                    int num4 = array[i].Key;
+                    int key = oldEntries[i].Key;
                     // Slots are rehashed by the low bits of the key with linear probing, so an
                     // entry may move.
-                    int num5 = num4 & num2 - 1;
+                    int slot = key & newSize - 1;
                     for (;;)
                     {
-                        if (array2[num5].Value == null)
+                        if (newEntries[slot].Value == null)
                         {
-                            array2[num5].Value = text;
-                            array2[num5].Key = num4;
-                            num3++;
+                            newEntries[slot].Value = value;
+                            newEntries[slot].Key = key;
+                            newCount++;
                             break;
                         }
-                        num5++;
-                        if (num5 >= num2)
+                        slot++;
+                        if (slot >= newSize)
                         {
-                            num5 = 0;
+                            slot = 0;
                         }
                     }
                 }
             }
-            this.entries = array2;
-            this.count = num3;
+            this.entries = newEntries;
+            this.count = newCount;
         }
 
-        public string Find(int d)
+        public string Find(int key)
         {
-            StringCache.CacheEntry[] array = this.entries;
-            int num = array.Length;
+            StringCache.CacheEntry[] entries = this.entries;
+            int size = entries.Length;
             // Probing stops at a matching key or an empty slot. An empty slot's Key is 0, so id 0
             // matches any empty slot and yields null, the same as a miss.
-            int num2 = d & num - 1;
+            int slot = key & size - 1;
             string result = null;
             for (;;)
             {
-                int num3 = array[num2].Key;
-                if (num3 == d)
+                int slotKey = entries[slot].Key;
+                if (slotKey == key)
                 {
-                    result = array[num2].Value;
+                    result = entries[slot].Value;
                     break;
                 }
-                if (array[num2].Value == null)
+                if (entries[slot].Value == null)
                 {
                     break;
                 }
-                num2++;
-                if (num2 >= num)
+                slot++;
+                if (slot >= size)
                 {
-                    num2 = 0;
+                    slot = 0;
                 }
             }
             return result;
@@ -636,34 +636,34 @@ internal static partial class StringResolver
         /// A matching key has its value replaced without changing count. Growth happens once more
         /// than half the slots are used, so Find always reaches an empty slot.
         /// </summary>
-        public void Insert(int d, string e)
+        public void Insert(int key, string value)
         {
-            StringCache.CacheEntry[] array = this.entries;
-            int num = array.Length;
-            int num2 = num >> 1;
-            int num3 = d & num - 1;
+            StringCache.CacheEntry[] entries = this.entries;
+            int size = entries.Length;
+            int limit = size >> 1;
+            int slot = key & size - 1;
             for (;;)
             {
-                int num4 = array[num3].Key;
-                bool flag = array[num3].Value == null;
-                if (num4 == d || flag)
+                int slotKey = entries[slot].Key;
+                bool isEmpty = entries[slot].Value == null;
+                if (slotKey == key || isEmpty)
                 {
-                    array[num3].Value = e;
-                    if (flag)
+                    entries[slot].Value = value;
+                    if (isEmpty)
                     {
-                        array[num3].Key = d;
+                        entries[slot].Key = key;
                         this.count++;
-                        if (this.count > num2)
+                        if (this.count > limit)
                         {
                             this.Grow();
                         }
                     }
                     return;
                 }
-                num3++;
-                if (num3 >= num)
+                slot++;
+                if (slot >= size)
                 {
-                    num3 = 0;
+                    slot = 0;
                 }
             }
         }
@@ -682,9 +682,9 @@ internal static partial class StringResolver
 
     private sealed class BinaryStreamReader
     {
-        public BinaryStreamReader(Stream d)
+        public BinaryStreamReader(Stream stream)
         {
-            this.stream = d;
+            this.stream = stream;
             this.buffer = new byte[4];
         }
 
@@ -712,33 +712,33 @@ internal static partial class StringResolver
         }
 
         /// <summary>
-        /// Loops until exactly d bytes are read. A short stream raises EndOfStreamException instead
-        /// of returning partial data.
+        /// Loops until exactly count bytes are read. A short stream raises EndOfStreamException
+        /// instead of returning partial data.
         /// </summary>
-        private void FillBuffer(int d)
+        private void FillBuffer(int count)
         {
-            int num = 0;
-            if (d == 1)
+            int total = 0;
+            if (count == 1)
             {
-                int num2 = this.stream.ReadByte();
-                if (num2 == -1)
+                int value = this.stream.ReadByte();
+                if (value == -1)
                 {
                     this.ThrowEndOfStream();
                 }
-                this.buffer[0] = (byte)num2;
+                this.buffer[0] = (byte)value;
                 return;
             }
-            int num3;
+            int read;
             do
             {
-                num3 = this.stream.Read(this.buffer, num, d - num);
-                if (num3 == 0)
+                read = this.stream.Read(this.buffer, total, count - total);
+                if (read == 0)
                 {
                     this.ThrowEndOfStream();
                 }
-                num += num3;
+                total += read;
             }
-            while (num < d);
+            while (total < count);
         }
 
         /// <summary>
@@ -759,34 +759,34 @@ internal static partial class StringResolver
         /// Unlike FillBuffer, this returns fewer bytes at end of stream instead of throwing.
         /// Callers that need an exact length must check it.
         /// </summary>
-        public byte[] ReadBytes(int d)
+        public byte[] ReadBytes(int count)
         {
-            if (d < 0)
+            if (count < 0)
             {
                 throw new ArgumentOutOfRangeException();
             }
-            byte[] array = new byte[d];
-            int num = 0;
+            byte[] result = new byte[count];
+            int total = 0;
             do
             {
-                // d shrinks by what was read, so the count always equals the bytes still missing
-                // from the array.
-                int num2 = this.stream.Read(array, num, d);
-                if (num2 == 0)
+                // count shrinks by what was read, so it always equals the bytes still missing from
+                // the result.
+                int read = this.stream.Read(result, total, count);
+                if (read == 0)
                 {
                     break;
                 }
-                num += num2;
-                d -= num2;
+                total += read;
+                count -= read;
             }
-            while (d > 0);
-            if (num != array.Length)
+            while (count > 0);
+            if (total != result.Length)
             {
-                byte[] array2 = new byte[num];
-                Buffer.BlockCopy(array, 0, array2, 0, num);
-                array = array2;
+                byte[] trimmed = new byte[total];
+                Buffer.BlockCopy(result, 0, trimmed, 0, total);
+                result = trimmed;
             }
-            return array;
+            return result;
         }
 
         private Stream stream;
