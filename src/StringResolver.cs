@@ -55,7 +55,7 @@ internal static partial class StringResolver
         if (declaringType == typeof(RuntimeMethodHandle))
         {
             checksum ^= (-781488098 ^ key) + offset + skipFrames;
-            StringResolver.flags = StringFlags.Reflected | StringResolver.flags;
+            StringResolver.flags |= StringFlags.Reflected;
         }
         else if (declaringType == null)
         {
@@ -64,11 +64,11 @@ internal static partial class StringResolver
             if (StringResolver.IsTrustedCaller(stackTrace, frameIndex))
             {
                 checksum ^= ~-(-~-~~-~-~(key + 1327968931 ^ offset)) - skipFrames;
-                StringResolver.flags = StringFlags.Verified | StringResolver.flags;
+                StringResolver.flags |= StringFlags.Verified;
             }
             else
             {
-                StringResolver.flags = StringFlags.Unverified | StringResolver.flags;
+                StringResolver.flags |= StringFlags.Unverified;
                 checksum ^= ~-~-(-~~-~(-1327988088 - key - offset));
             }
         }
@@ -79,7 +79,7 @@ internal static partial class StringResolver
         }
         // entropy is added to here rather than overwritten, and Decrypt resets it to zero after
         // reading it once.
-        StringResolver.entropy = checksum + StringResolver.entropy;
+        StringResolver.entropy += checksum;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -88,8 +88,8 @@ internal static partial class StringResolver
         // The lookup and the decryption both run under one lock. Decrypt mutates the shared
         // reader, stream position, state and cache, so concurrent calls would interleave seeks and
         // reads.
-        StringCache obj = StringResolver.cache;
-        Monitor.Enter(obj);
+        StringCache cacheLock = StringResolver.cache;
+        Monitor.Enter(cacheLock);
         try
         {
             string text = StringResolver.cache.Find(id);
@@ -103,7 +103,7 @@ internal static partial class StringResolver
         }
         finally
         {
-            Monitor.Exit(obj);
+            Monitor.Exit(cacheLock);
         }
     }
 
@@ -124,7 +124,6 @@ internal static partial class StringResolver
             {
                 Assembly executingAssembly = Assembly.GetExecutingAssembly();
                 StringResolver.state |= 704801618 - key - offset;
-                Assembly assembly = executingAssembly;
                 // The manifest resource name is assembled from two UTF-16 chars per int, for nine
                 // chars in total.
                 StringBuilder stringBuilder = new StringBuilder();
@@ -138,7 +137,7 @@ internal static partial class StringResolver
                 stringBuilder.Append((char)value).Append((char)(value >> 16));
                 value = 703199446 - key ^ offset;
                 stringBuilder.Append((char)value);
-                Stream manifestResourceStream = assembly.GetManifestResourceStream(stringBuilder.ToString());
+                Stream manifestResourceStream = executingAssembly.GetManifestResourceStream(stringBuilder.ToString());
                 int skipFrames = 2;
                 StackTrace stackTrace = new StackTrace(skipFrames, false);
                 StringResolver.state ^= -703184778 + key + offset | skipFrames;
@@ -193,10 +192,9 @@ internal static partial class StringResolver
                 }
                 else
                 {
-                    StringResolver.sharedKey = StringResolver.reader.ReadBytes((int)headerLength);
+                    StringResolver.sharedKey = StringResolver.reader.ReadBytes(headerLength);
                 }
-                assembly = executingAssembly;
-                AssemblyName assemblyName = StringResolver.GetAssemblyName(assembly);
+                AssemblyName assemblyName = StringResolver.GetAssemblyName(executingAssembly);
                 StringResolver.publicKeyToken = StringResolver.GetPublicKeyToken(assemblyName);
                 // seed combines the caller entropy, the low 32 bits of the tick source, and a hash
                 // over an enumerator seeded from these values. keySeed then keeps it for all later
@@ -207,13 +205,11 @@ internal static partial class StringResolver
                 // contribution.
                 StringResolver.entropy = 0;
                 long ticks = TickSource.GetTicks();
-                seed ^= (int)((uint)ticks);
+                seed ^= (int)ticks;
                 seed ^= (key ^ 1552210659) + offset;
-                int mixed = seed;
                 int accumulator = 0;
-                int hash = mixed;
-                int initial = hash;
-                IEnumerator<int> enumerator = new EnumeratorFactory(554348430 - key | offset) { Seed = initial }.GetEnumerator();
+                int hash = seed;
+                IEnumerator<int> enumerator = new EnumeratorFactory(554348430 - key | offset) { Seed = seed }.GetEnumerator();
                 try
                 {
                     while (enumerator.MoveNext())
@@ -264,7 +260,7 @@ internal static partial class StringResolver
             // resolve correctly when seed matches the seed the table was built for.
             int position = id ^ (895942071 - key ^ offset) ^ seed;
             position ^= 1358725090 + key - offset;
-            StringResolver.reader.GetStream().Position = (long)position;
+            StringResolver.reader.GetStream().Position = position;
             byte[] entryKey;
             if (StringResolver.sharedKey != null)
             {
@@ -289,7 +285,7 @@ internal static partial class StringResolver
                 }
                 else
                 {
-                    entryKey = StringResolver.reader.ReadBytes((int)entryKeyLength);
+                    entryKey = StringResolver.reader.ReadBytes(entryKeyLength);
                     for (int i = 0; i != entryKey.Length; i++)
                     {
                         // Each key byte is XORed with byte (i mod 4) of keySeed, taken
@@ -320,19 +316,18 @@ internal static partial class StringResolver
             bool isCompressed = (header & (key + 519393392 ^ offset)) != 0;
             bool skipCache = (header & 1240062160 - key - offset) != 0;
             header &= key + -434755793 + offset;
-            byte[] keyBytes = entryKey;
             byte[] data = StringResolver.reader.ReadBytes(header);
-            // keyBytes must hold at least three bytes. A null key, which a zero key length
+            // entryKey must hold at least three bytes. A null key, which a zero key length
             // produces, or a shorter key makes this throw.
-            byte keyByte = keyBytes[1];
+            byte keyByte = entryKey[1];
             int dataLength = data.Length;
             byte previous = (byte)(11 + dataLength ^ keyByte + 7);
-            uint generator = (keyBytes[0] | (uint)keyBytes[2] << 8) + ((uint)previous << 3);
+            uint generator = (entryKey[0] | (uint)entryKey[2] << 8) + ((uint)previous << 3);
             ushort pad = 0;
             // A linear congruential generator advances on every even index. Its upper 16 bits
             // supply the masks for two bytes, low byte first. Each plain byte also depends on the
             // previous ciphertext byte, so the bytes must be decoded in order.
-            for (int i = 0; i < dataLength; i = 1 + i)
+            for (int i = 0; i < dataLength; i++)
             {
                 if ((i & 1) == 0)
                 {
@@ -345,7 +340,6 @@ internal static partial class StringResolver
                 data[i] = (byte)(keyByte ^ encrypted ^ previous + 3 ^ mask);
                 previous = encrypted;
             }
-            byte[] decoded = data;
             // This second layer XORs each byte with the public key token byte (i mod 8) rotated
             // left by 3. It applies only when the token presence and the state test disagree.
             if (StringResolver.publicKeyToken != null != !(StringResolver.state == -552740618 + key - offset))
@@ -356,7 +350,7 @@ internal static partial class StringResolver
                 {
                     byte tokenByte = StringResolver.publicKeyToken[7 & i];
                     tokenByte = (byte)(tokenByte << 3 | tokenByte >> 5);
-                    decoded[i] = (byte)(decoded[i] ^ tokenByte);
+                    data[i] = (byte)(data[i] ^ tokenByte);
                 }
             }
             int marker = StringResolver.state - 12;
@@ -365,15 +359,15 @@ internal static partial class StringResolver
             if (!isCompressed)
             {
                 textLength = header;
-                text = decoded;
+                text = data;
             }
             else
             {
                 // A compressed payload starts with its decoded length in byte order 2,0,3,1, from
                 // high to low. Decompression starts at offset 4.
-                textLength = decoded[2] | decoded[0] << 16 | decoded[3] << 8 | decoded[1] << 24;
+                textLength = data[2] | data[0] << 16 | data[3] << 8 | data[1] << 24;
                 text = new byte[textLength];
-                StringResolver.Decompress(decoded, 4, text);
+                StringResolver.Decompress(data, 4, text);
             }
             // The single-byte path widens each byte to one char. Every other case decodes as
             // UTF-16LE.
@@ -496,15 +490,15 @@ internal static partial class StringResolver
         int outputLength = output.Length;
         while (outputIndex < outputLength)
         {
-            if ((flagBit = flagBit << 1) == 256)
+            if ((flagBit <<= 1) == 256)
             {
                 flagBit = 1;
-                flagByte = (int)input[inputIndex++];
+                flagByte = input[inputIndex++];
             }
-            if (((flagByte & flagBit) != 0))
+            if ((flagByte & flagBit) != 0)
             {
-                int length = (int)((uint)input[inputIndex] >> 2) + 3;
-                int distance = (int)(((uint)input[inputIndex] << 8) | (uint)input[inputIndex + 1]) & 1023;
+                int length = (input[inputIndex] >> 2) + 3;
+                int distance = (input[inputIndex] << 8 | input[inputIndex + 1]) & 1023;
                 inputIndex += 2;
                 // A distance that reaches before the start of the output stops decoding and leaves
                 // the rest zeroed.
@@ -515,7 +509,7 @@ internal static partial class StringResolver
                 }
                 // The copy goes byte by byte, so overlapping runs, where the distance is smaller
                 // than the length, repeat recent output.
-                while ((length = length - 1) >= 0 && outputIndex < outputLength)
+                while (--length >= 0 && outputIndex < outputLength)
                 {
                     output[outputIndex++] = output[sourceIndex++];
                 }
@@ -697,13 +691,13 @@ internal static partial class StringResolver
         {
             this.FillBuffer(2);
             // Little-endian order.
-            return (short)((int)this.buffer[0] | (int)this.buffer[1] << 8);
+            return (short)(this.buffer[0] | this.buffer[1] << 8);
         }
 
         public int ReadInt32()
         {
             this.FillBuffer(4);
-            return (int)this.buffer[0] | (int)this.buffer[1] << 8 | (int)this.buffer[2] << 16 | (int)this.buffer[3] << 24;
+            return this.buffer[0] | this.buffer[1] << 8 | this.buffer[2] << 16 | this.buffer[3] << 24;
         }
 
         private void ThrowEndOfStream()
